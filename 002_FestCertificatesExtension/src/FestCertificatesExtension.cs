@@ -119,7 +119,7 @@ namespace FestCertificatesExtension
             DirectoryInfo directoryInfo = GetDirectoryInfo();
             ProcessStartInfo processStartInfo = new ProcessStartInfo()
             {
-                Arguments = string.Format("-g -c LOCAL_MACHINE\\MY -s \"{0}\" -a \"{1}\"", subject.Replace("\"", "\\\""), networkServiceName.Replace("\"", "\\\"")),
+                Arguments = string.Format("-g -c LOCAL_MACHINE\\Root -s \"{0}\" -a \"{1}\"", subject.Replace("\"", "\\\""), networkServiceName.Replace("\"", "\\\"")),
                 CreateNoWindow = true,
                 FileName = Path.Combine(directoryInfo.FullName, "winhttpcertcfg.exe"),
                 UseShellExecute = true

@@ -1,4 +1,5 @@
 using VALMEBEX.Update.Shared.Utilities;
+using StructureMap;
 using StructureMap.Configuration.DSL;
 
 namespace VALMEBEX.Update.Shared

@@ -43,7 +43,7 @@ namespace SetDotNetTransactionTimeoutExtension
             bool success = false;
             
             //**** Use the utility from the working folder if present, otherwise from the extension's folder :
-            string fileFullPath = File.Exists(ExeFileName) ? @ExeFileName : Path.Combine(Directory.GetParent(Assembly.GetExecutingAssembly().Location).FullName, ExeFileName);
+            string fileFullPath = File.Exists(ExeFileName) ? Path.GetFullPath(ExeFileName) : Path.Combine(Directory.GetParent(Assembly.GetExecutingAssembly().Location).FullName, ExeFileName);
                         
             //**** Set the transactions timeout to 30 minutes :
             string arguments = "-nowait"; // Default Arguments

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Data.SqlClient;
+using System.Linq;
 using VALMEBEX.Update.Extensions;
 
 namespace SetSqlServerFullRecoveryExtension
@@ -54,7 +55,7 @@ namespace SetSqlServerFullRecoveryExtension
             {
                 senderConnection.Open();
                 
-                var databaseNames = GetAllFmDatabasesNames(senderConnection);
+                var databaseNames = GetAllFmDatabasesNames(senderConnection).ToList();
                 foreach (var indexDbName in databaseNames)
                 {
                     // The name is bracket-quoted with "]" doubled because ALTER DATABASE cannot
@@ -83,8 +84,9 @@ namespace SetSqlServerFullRecoveryExtension
         }
 
         /// <summary>
-        /// This is a lazy iterator: the primary name is returned before any query runs, so the
-        /// document-database query executes only after the first database has been handled.
+        /// A lazy iterator: the primary name is returned before any query runs. The caller reads it
+        /// to the end before altering any database, since the connection takes no other command
+        /// while the reader is open.
         /// </summary>
         private IEnumerable<string> GetAllFmDatabasesNames(SqlConnection connection)
         {

@@ -1,0 +1,8 @@
+using VALMEBEX.Update.Extensions;
+
+namespace ConfigureSqlServerExtension
+{
+    public interface IConfigureSqlServerExtension : IUpdateExtension
+    {
+    }
+}

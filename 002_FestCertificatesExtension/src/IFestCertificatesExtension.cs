@@ -1,0 +1,8 @@
+using VALMEBEX.Update.Extensions;
+
+namespace FestCertificatesExtension
+{
+    public interface IFestCertificatesExtension : IUpdateExtension
+    {
+    }
+}

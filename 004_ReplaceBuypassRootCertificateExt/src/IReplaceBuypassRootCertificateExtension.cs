@@ -1,0 +1,8 @@
+using VALMEBEX.Update.Extensions;
+
+namespace ReplaceBuypassRootCertificateExtension
+{
+    public interface IReplaceBuypassRootCertificateExtension : IUpdateExtension
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using VALMEBEX.Update.Extensions;
+
+namespace SetDotNetTransactionTimeoutExtension
+{
+    public interface ISetDotNetTransactionTimeout : IUpdateExtension
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using VALMEBEX.Update.Extensions;
+
+namespace SetSqlServerFullRecoveryExtension
+{
+    public interface ISetSqlServerFullRecoveryExtension : IUpdateExtension
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace VALMEBEX.Update.Common.Framework
+{
+    public interface IClientRegistryProvider
+    {
+        bool IsInTranslateMode { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace VALMEBEX.Update.Common.Framework
+{
+    public interface IClock
+    {
+        DateTime Today { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace VALMEBEX.Update.Common.Utilities
+{
+    public interface IPath
+    {
+        string GetFileName(string path);
+    }
+}
