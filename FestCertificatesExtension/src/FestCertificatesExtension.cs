@@ -53,7 +53,7 @@ namespace FestCertificatesExtension
                 certificateResult = CertificateResultType.NoAccess;
             }
 
-            string friendlyName = null;
+            string subject = null;
             if (certificateResult != CertificateResultType.NoAccess)
             {
                 var certNames = new List<string>() { "BPClass2RootCA.cer", "BPClass2CA2.cer" };
@@ -67,13 +67,13 @@ namespace FestCertificatesExtension
                         // anything later in the list is added.
                         X509Certificate2 cert = new X509Certificate2(Path.Combine(GetDirectoryInfo().FullName, certName), string.Empty, X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable);
                         // Matching by thumbprint skips certificates already in the store, so a
-                        // rerun adds nothing and leaves friendlyName null.
+                        // rerun adds nothing and leaves subject null.
                         if (store.Certificates.Find(X509FindType.FindByThumbprint, cert.Thumbprint, false).Count == 0)
                         {
                             store.Add(cert);
                             log.LogProgress(string.Format("{0} installed.", cert.SubjectName.Name));
 
-                            friendlyName = cert.Subject;
+                            subject = cert.Subject;
                         }
                     });
                 }
@@ -89,13 +89,13 @@ namespace FestCertificatesExtension
             }
 
             // The helper runs only when every step succeeded and at least one certificate was
-            // newly added; friendlyName holds the subject of the last one added, so with both new
+            // newly added; subject is that of the last one added, so with both new
             // only the second is passed.
-            if (certificateResult == CertificateResultType.Success && !string.IsNullOrWhiteSpace(friendlyName)) 
+            if (certificateResult == CertificateResultType.Success && !string.IsNullOrWhiteSpace(subject)) 
             {
                 try
                 {
-                    this.GiveNetworkServiceUserAccess(friendlyName);
+                    this.GiveNetworkServiceUserAccess(subject);
                     log.LogProgress("Access to the new Certificates added to the Network Service user.");
                 }
                 catch (Exception)

@@ -71,15 +71,15 @@ namespace SetDotNetTransactionTimeoutExtension
                 exe.Start();
                 // Read all of stdout before waiting for exit; waiting first can hang if the
                 // utility fills the output pipe and blocks.
-                string exeOutPut = exe.StandardOutput.ReadToEnd();
+                string exeOutput = exe.StandardOutput.ReadToEnd();
                 exe.WaitForExit();
                 exe.Close();
 
                 // Success is judged only by this text in the utility's output; the exit code is
                 // not checked.
-                success = exeOutPut.Contains("Configuration file saved:");
+                success = exeOutput.Contains("Configuration file saved:");
                 
-                this.log.LogEnd(success ? "Transaction timeout set to 30 minutes." : ("Failed to change transaction timeout\n" + exeOutPut));
+                this.log.LogEnd(success ? "Transaction timeout set to 30 minutes." : ("Failed to change transaction timeout\n" + exeOutput));
 
             }
             else

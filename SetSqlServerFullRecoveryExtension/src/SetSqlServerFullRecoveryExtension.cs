@@ -51,31 +51,31 @@ namespace SetSqlServerFullRecoveryExtension
             bool success = true;
             log.LogStart(null);
 
-            using (var senderConnection = new SqlConnection(this.connectionString))
+            using (var connection = new SqlConnection(this.connectionString))
             {
-                senderConnection.Open();
+                connection.Open();
                 
-                var databaseNames = GetAllFmDatabasesNames(senderConnection).ToList();
-                foreach (var indexDbName in databaseNames)
+                var databaseNames = GetAllFmDatabasesNames(connection).ToList();
+                foreach (var databaseName in databaseNames)
                 {
                     // The name is bracket-quoted with "]" doubled because ALTER DATABASE cannot
                     // take a parameter. If no database matches @name, the subquery yields NULL,
                     // the comparison is not true, and nothing is altered.
                     var cmd = new SqlCommand($@"IF((SELECT recovery_model_desc FROM sys.databases WHERE name = @name) <> 'FULL')
                                         BEGIN
-                                           ALTER DATABASE [{indexDbName.Replace("]", "]]")}] SET RECOVERY FULL
-                                        END", senderConnection);
-                    cmd.Parameters.AddWithValue("@name", indexDbName);
+                                           ALTER DATABASE [{databaseName.Replace("]", "]]")}] SET RECOVERY FULL
+                                        END", connection);
+                    cmd.Parameters.AddWithValue("@name", databaseName);
                     // A failure is logged and marks the overall result false, but the loop carries
                     // on with the remaining databases.
                     try
                     {
                         cmd.ExecuteNonQuery();
-                        log.LogEnd($"SQL Server database [{indexDbName}] successfully configured");
+                        log.LogEnd($"SQL Server database [{databaseName}] successfully configured");
                     }
                     catch (Exception ex)
                     {
-                        log.LogEnd($"Failed to configure SQL Server database [{indexDbName}]:\n" + ex.Message);
+                        log.LogEnd($"Failed to configure SQL Server database [{databaseName}]:\n" + ex.Message);
                         success = false;
                     }
                 }

@@ -11,14 +11,14 @@ namespace VALMEBEX.Update.Shared.Utilities
     /// </summary>
     public class DirectoryUtility : IDirectoryUtility, VALMEBEX.Update.Common.Utilities.IDirectoryUtility
     {
-        private readonly IDirectory directoryInfo;
+        private readonly IDirectory directoryWrapper;
         private readonly IPath path;
         private readonly IFile fileWrapper;
         private readonly VALMEBEX.Update.Common.Utilities.IDirectoryUtility commonUtility;
 
-        public DirectoryUtility(IDirectory directoryInfo, IPath path, IFile fileWrapper, VALMEBEX.Update.Common.Utilities.IDirectoryUtility commonUtility)
+        public DirectoryUtility(IDirectory directoryWrapper, IPath path, IFile fileWrapper, VALMEBEX.Update.Common.Utilities.IDirectoryUtility commonUtility)
         {
-            this.directoryInfo = directoryInfo;
+            this.directoryWrapper = directoryWrapper;
             this.path = path;
             this.fileWrapper = fileWrapper;
             this.commonUtility = commonUtility;
@@ -50,9 +50,9 @@ namespace VALMEBEX.Update.Shared.Utilities
             bool dirsExclusionFinished = false;
             bool finishedTruncating = true;
 
-            if (directoryInfo.Exists(directory))
+            if (directoryWrapper.Exists(directory))
             {
-                var files = directoryInfo.GetFiles(directory).ToList();
+                var files = directoryWrapper.GetFiles(directory).ToList();
                 var origFileCount = files.Count;
                 // Excluded names are compared against the bare file name, so they match at every
                 // depth, and the comparison is case-sensitive.
@@ -63,7 +63,7 @@ namespace VALMEBEX.Update.Shared.Utilities
                 // before the other files.
                 files = files.OrderBy(file => !file.EndsWith(".exe")).ToList();
                 files.ForEach(file => fileWrapper.Delete(file));
-                var dirs = directoryInfo.GetDirectories(directory, "*", false).ToList();
+                var dirs = directoryWrapper.GetDirectories(directory, "*", false).ToList();
                 var origDirsCount = dirs.Count;
                 // Matches any folder whose name ends in "backup", such as "OldBackup", with or
                 // without a trailing backslash, ignoring case.
@@ -78,7 +78,7 @@ namespace VALMEBEX.Update.Shared.Utilities
                     {
                         // Recursive delete, although the recursive call has already emptied this
                         // folder.
-                        directoryInfo.Delete(dir, true);
+                        directoryWrapper.Delete(dir, true);
                     }
                     else
                     {
