@@ -134,22 +134,17 @@ namespace ReplaceBuypassRootCertificateExtension
                 }
             }
 
-            {
-                var wasSuccess = status == CertificateResultType.Success;
-                log.LogEnd(wasSuccess ? "Buypass Root  Certificate installed." : "Buypass Root  Certificate failed to install correctly.");
-                return wasSuccess;
-            }
+            var wasSuccess = status == CertificateResultType.Success;
+            log.LogEnd(wasSuccess ? "Buypass Root  Certificate installed." : "Buypass Root  Certificate failed to install correctly.");
+            return wasSuccess;
         }
 
         private void GiveNetworkServiceUserAccess(string subject)
         {
-            var network = new SecurityIdentifier(WellKnownSidType.NetworkServiceSid, null).Translate(typeof(NTAccount)).Value;
+            var networkServiceAccount = new SecurityIdentifier(WellKnownSidType.NetworkServiceSid, null).Translate(typeof(NTAccount)).Value;
             // The translated account has the form "DOMAIN\name". Only the part after the backslash
             // is passed to the tool, for example "NETWORK SERVICE".
-            var splitNetwork = network.Split(new[] { '\\' });
-            string cn = splitNetwork[1];
-
-            var dir = GetDirectoryInfo().FullName;
+            string accountName = networkServiceAccount.Split(new[] { '\\' })[1];
 
             // Quotes inside the subject are escaped so it stays one quoted argument on the command
             // line.
@@ -157,24 +152,24 @@ namespace ReplaceBuypassRootCertificateExtension
 
             ProcessStartInfo processStartInfo = new ProcessStartInfo
             {
-                Arguments = $"-g -c LOCAL_MACHINE\\Root -s \"{escapedSubject}\" -a \"{cn}\"",
+                Arguments = $"-g -c LOCAL_MACHINE\\Root -s \"{escapedSubject}\" -a \"{accountName}\"",
                 CreateNoWindow = true,
-                FileName = Path.Combine(dir, "winhttpcertcfg.exe"),
+                FileName = Path.Combine(GetDirectoryInfo().FullName, "winhttpcertcfg.exe"),
                 UseShellExecute = false,
                 RedirectStandardError = true
             };
 
-            var p = new System.Diagnostics.Process
+            var process = new Process
             {
                 StartInfo = processStartInfo
             };
 
-            p.Start();
+            process.Start();
             // Standard error is read to its end before waiting for exit, so a full pipe cannot
             // block the child while this process waits on it.
-            var stdErr = p.StandardError.ReadToEnd();
-            p.WaitForExit();
-            p.Close();
+            var stdErr = process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            process.Close();
             // The tool's exit code is not checked. Any error text is only logged, so this method
             // throws only when the process cannot start or the account lookup fails.
             if (!string.IsNullOrEmpty(stdErr))
@@ -189,8 +184,7 @@ namespace ReplaceBuypassRootCertificateExtension
         /// </summary>
         private static DirectoryInfo GetDirectoryInfo()
         {
-            var dir = Assembly.GetExecutingAssembly().Location;
-            return Directory.GetParent(dir);
+            return Directory.GetParent(Assembly.GetExecutingAssembly().Location);
         }
 
     }
